@@ -113,6 +113,43 @@ namespace UnitTestProject1
             Assert.ThrowsExactly<OverflowException>(() => DoubleToImageMethods.SaveToBmpNoLinear(over, Path.Combine(Path.GetTempPath(), "over.bmp")));
         }
 
+        [TestMethod()]
+        public void SaveToBmpLinearColourTest()
+        {
+            // Each channel is stretched by its own min and max, so all three come out alike.
+            var expected = new[] { GreyStretched, GreyStretched, GreyStretched };
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour(), f)), expected);
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour().Select(ToInt).ToArray(), f)), expected);
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour().Select(To2D).ToArray(), f)), expected);
+        }
+
+        [TestMethod()]
+        public void SaveToBmpNoLinearColourTest()
+        {
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpNoLinear(Colour(), f)), Colour());
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpNoLinear(Colour().Select(ToInt).ToArray(), f)), Colour());
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpNoLinear(Colour().Select(To2D).ToArray(), f)), Colour());
+        }
+
+        [TestMethod()]
+        public void ToImageColourTest()
+        {
+            var stretched = new[] { GreyStretched, GreyStretched, GreyStretched };
+            AssertChannels(DoubleToImageMethods.LoadFromImage<float>(DoubleToImageMethods.ToImageLinear(Colour().Select(ToInt).ToArray())), stretched);
+            AssertChannels(DoubleToImageMethods.LoadFromImage<float>(DoubleToImageMethods.ToImageNoLinear(Colour().Select(ToInt).ToArray())), Colour());
+            AssertChannels(DoubleToImageMethods.LoadFromImage<float>(DoubleToImageMethods.ToImageLinear(Colour().Select(To2D).ToArray())), stretched);
+            AssertChannels(DoubleToImageMethods.LoadFromImage<float>(DoubleToImageMethods.ToImageNoLinear(Colour().Select(To2D).ToArray())), Colour());
+        }
+
+        [TestMethod()]
+        public void ColourFlatChannelSkipsStretchTest()
+        {
+            // With one flat channel no channel is stretched, and the raw values come back.
+            var grid = Colour();
+            grid[2] = new[] { new float[] { 9, 9 }, new float[] { 9, 9 }, new float[] { 9, 9 } };
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(grid.Select(ToInt).ToArray(), f)), grid);
+        }
+
         // test2.bmp as [channel][x][y]: top row red, green, blue; bottom row (10,20,30), (40,50,60), (70,80,90).
         private static readonly float[][][] Test2 =
         {
@@ -124,6 +161,10 @@ namespace UnitTestProject1
         // A grey grid [x][y] = 10x + 100y, 3 wide (not a multiple of 4) and 2 high, and its stretch.
         private static float[][] Grey() => new[] { new float[] { 0, 100 }, new float[] { 10, 110 }, new float[] { 20, 120 } };
         private static readonly float[][] GreyStretched = { new float[] { 0, 212 }, new float[] { 21, 234 }, new float[] { 42, 255 } };
+
+        // A colour grid [channel][x][y]: R = x + 10y, G = 20 + R, B = 40 + R.
+        private static float[][][] Colour() =>
+            new[] { 0, 20, 40 }.Select(o => Enumerable.Range(0, 3).Select(x => new float[] { o + x, o + x + 10 }).ToArray()).ToArray();
 
         private static int[][] ToInt(float[][] grid) => grid.Select(c => c.Select(v => (int)v).ToArray()).ToArray();
 

@@ -492,8 +492,8 @@ namespace DoubleToImage
                 scanTempArr[i] = Convert.ToByte(linlizeImg[i]);
 
             System.Runtime.InteropServices.Marshal.Copy(scanTempArr, 0, data.Scan0, scanTempArr.Length);
-            Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
             res.UnlockBits(data);
+            Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
 
             res = null;
             scanTempArr = null;
@@ -535,8 +535,8 @@ namespace DoubleToImage
                 scanTempArr[i] = Convert.ToByte(linlizeImg[i]);
 
             System.Runtime.InteropServices.Marshal.Copy(scanTempArr, 0, data.Scan0, scanTempArr.Length);
-            Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
             res.UnlockBits(data);
+            Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
 
             res = null;
             scanTempArr = null;
