@@ -116,9 +116,12 @@ namespace UnitTestProject1
         [TestMethod()]
         public void SaveToBmpLinearColourTest()
         {
-            // Each channel is stretched by its own min and max, so all three come out alike.
+            // Each channel is stretched by its own min and max, so all three come out alike; the
+            // caller's float grid keeps its values.
             var expected = new[] { GreyStretched, GreyStretched, GreyStretched };
-            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour(), f)), expected);
+            var grid = Colour();
+            AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(grid, f)), expected);
+            AssertChannels(grid, Colour());
             AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour().Select(ToInt).ToArray(), f)), expected);
             AssertChannels(SaveAndLoad(f => DoubleToImageMethods.SaveToBmpLinear(Colour().Select(To2D).ToArray(), f)), expected);
         }

@@ -24,24 +24,28 @@ namespace DoubleToImage
             // Convert.ToByte throws OverflowException.
             Bitmap img = ToBitmapLinear24BitGray(image);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear(float[][] image, string fileName)
         {
             Bitmap img = ToBitmapNoLinear24BitGray(image);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpLinear(float[][][] image, string fileName)
         {
-            Bitmap img = ToBitmapLinear24BitRGB(image);
+            Bitmap img = ToBitmapLinear24BitRGB(ToFloat<float>(image));
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear(float[][][] image, string fileName)
         {
             Bitmap img = ToBitmapNoLinear24BitRGB(image);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         #endregion
@@ -71,6 +75,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapLinear24BitGray(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][] image, string fileName)
@@ -78,6 +83,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapNoLinear24BitGray(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         #endregion
@@ -89,6 +95,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapLinear24BitGray(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[,] image, string fileName)
@@ -96,6 +103,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapNoLinear24BitGray(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         #endregion
@@ -109,6 +117,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapLinear24BitRGB(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][][] image, string fileName)
@@ -116,6 +125,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapNoLinear24BitRGB(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         #endregion
@@ -127,6 +137,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapLinear24BitRGB(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][,] image, string fileName)
@@ -134,6 +145,7 @@ namespace DoubleToImage
             var tempimage = ToFloat<T>(image);
             Bitmap img = ToBitmapNoLinear24BitRGB(tempimage);
             img.Save(fileName, ImageFormat.Bmp);
+            img.Dispose();
         }
 
         #endregion
@@ -356,7 +368,7 @@ namespace DoubleToImage
 
             // Crops the padding columns away, so the returned image has the caller's width.
             Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
-            res = null;
+            res.Dispose();
             scanTempArr = null;
             convertedArray = null;
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
@@ -410,7 +422,7 @@ namespace DoubleToImage
             res.UnlockBits(sdata);
 
             Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
-            res = null;
+            res.Dispose();
             scanTempArr = null;
             convertedArray = null;
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
@@ -418,8 +430,8 @@ namespace DoubleToImage
         }
 
         /// <summary>
-        /// The stretch writes back into arrayData. For the float[][][] overloads, that is the
-        /// caller's own array. Each channel is scaled by its own min and max.
+        /// The stretch writes back into arrayData, so callers pass a copy of their own array. Each
+        /// channel is scaled by its own min and max.
         /// </summary>
         private static Bitmap ToBitmapLinear24BitRGB(float[][][] arrayData) // R, G, B
         {
@@ -495,7 +507,7 @@ namespace DoubleToImage
             res.UnlockBits(data);
             Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
 
-            res = null;
+            res.Dispose();
             scanTempArr = null;
             linlizeImg = null;
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
@@ -538,7 +550,7 @@ namespace DoubleToImage
             res.UnlockBits(data);
             Bitmap temp = res.Clone(new Rectangle(0, 0, imgWidth, imgHeight), PixelFormat.Format24bppRgb);
 
-            res = null;
+            res.Dispose();
             scanTempArr = null;
             linlizeImg = null;
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
@@ -605,7 +617,7 @@ namespace DoubleToImage
                         resImage[0][j][i] = dImage[2][j][i];
                     }
                 });
-            res = null;
+            res.Dispose();
             dImage = null;
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
             return resImage;
@@ -660,6 +672,8 @@ namespace DoubleToImage
                     resImage[0][j][i] = dImage[2][j][i];
                 }
             });
+            res.UnlockBits(data);
+            res.Dispose();
             return resImage;
         }
 
