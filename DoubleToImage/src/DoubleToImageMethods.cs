@@ -690,7 +690,7 @@ namespace DoubleToImage
                 {
                     tempImage[j][i] = new float[image[j].GetLength(1)];
                     for (int k = 0; k < tempImage[j][i].Length; k++)
-                        tempImage[j][i][k] = Convert.ToSingle((object)image[j][i, k]);
+                        tempImage[j][i][k] = Convert.ToSingle(image[j][i, k]);
                 }
             });
             return tempImage;
@@ -706,7 +706,7 @@ namespace DoubleToImage
                 {
                     tempImage[j][i] = new float[image[j][i].Length];
                     for (int k = 0; k < tempImage[j][i].Length; k++)
-                        tempImage[j][i][k] = Convert.ToSingle((object)image[j][i][k]);
+                        tempImage[j][i][k] = Convert.ToSingle(image[j][i][k]);
                 }
             });
             return tempImage;
@@ -719,7 +719,7 @@ namespace DoubleToImage
             {
                 tempImage[i] = new float[image[i].Length];
                 for (int j = 0; j < tempImage[i].Length; j++)
-                    tempImage[i][j] = Convert.ToSingle((object)image[i][j]);
+                    tempImage[i][j] = Convert.ToSingle(image[i][j]);
             }
             return tempImage;
         }
@@ -735,7 +735,7 @@ namespace DoubleToImage
             {
                 tempImage[i] = new float[image.GetLength(1)];
                 for (int j = 0; j < tempImage[i].Length; j++)
-                    tempImage[i][j] = Convert.ToSingle((object)image[i, j]);
+                    tempImage[i][j] = Convert.ToSingle(image[i, j]);
             }
             return tempImage;
         }
