@@ -57,8 +57,7 @@ namespace DoubleToImage
         /// </summary>
         public static float[][][] LoadFromFile(string fileName)
         {
-            float[][][] res = FromBmpFile<float>(fileName);
-            return res;
+            return FromBmpFile<float>(fileName);
         }
 
         #endregion
@@ -72,16 +71,14 @@ namespace DoubleToImage
         {
             // ToFloat boxes each element and calls Convert.ToSingle, so T must be a type
             // IConvertible can turn into float.
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapLinear24BitGray(tempimage);
+            Bitmap img = ToBitmapLinear24BitGray(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapNoLinear24BitGray(tempimage);
+            Bitmap img = ToBitmapNoLinear24BitGray(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
@@ -92,16 +89,14 @@ namespace DoubleToImage
 
         public static void SaveToBmpLinear<T>(T[,] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapLinear24BitGray(tempimage);
+            Bitmap img = ToBitmapLinear24BitGray(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[,] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapNoLinear24BitGray(tempimage);
+            Bitmap img = ToBitmapNoLinear24BitGray(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
@@ -114,16 +109,14 @@ namespace DoubleToImage
         {
             // ToFloat always reads channels 0..2, so the outer array needs at least three
             // channels.
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapLinear24BitRGB(tempimage);
+            Bitmap img = ToBitmapLinear24BitRGB(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][][] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapNoLinear24BitRGB(tempimage);
+            Bitmap img = ToBitmapNoLinear24BitRGB(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
@@ -134,16 +127,14 @@ namespace DoubleToImage
 
         public static void SaveToBmpLinear<T>(T[][,] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapLinear24BitRGB(tempimage);
+            Bitmap img = ToBitmapLinear24BitRGB(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
 
         public static void SaveToBmpNoLinear<T>(T[][,] image, string fileName)
         {
-            var tempimage = ToFloat<T>(image);
-            Bitmap img = ToBitmapNoLinear24BitRGB(tempimage);
+            Bitmap img = ToBitmapNoLinear24BitRGB(ToFloat<T>(image));
             img.Save(fileName, ImageFormat.Bmp);
             img.Dispose();
         }
@@ -160,8 +151,7 @@ namespace DoubleToImage
         {
             // T must be a type Convert.ChangeType can produce from a byte, such as float, double,
             // int or byte.
-            T[][][] res = FromBmpFile<T>(fileName);
-            return res;
+            return FromBmpFile<T>(fileName);
         }
 
         /// <summary>
@@ -184,8 +174,7 @@ namespace DoubleToImage
 
         public static T[][][] LoadFromImage<T>(Image img)
         {
-            T[][][] res = FromImage<T>(img);
-            return res;
+            return FromImage<T>(img);
         }
 
         public static T[][,] LoadFromFile2DArray<T>(Image img)
@@ -210,16 +199,12 @@ namespace DoubleToImage
 
         public static Image ToImageLinear<T>(T[][,] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapLinear24BitRGB(tempimg);
-            return res;
+            return ToBitmapLinear24BitRGB(ToFloat<T>(image));
         }
 
         public static Image ToImageNoLinear<T>(T[][,] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapNoLinear24BitRGB(tempimg);
-            return res;
+            return ToBitmapNoLinear24BitRGB(ToFloat<T>(image));
         }
 
         #endregion
@@ -228,16 +213,12 @@ namespace DoubleToImage
 
         public static Image ToImageLinear<T>(T[][][] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapLinear24BitRGB(tempimg);
-            return res;
+            return ToBitmapLinear24BitRGB(ToFloat<T>(image));
         }
 
         public static Image ToImageNoLinear<T>(T[][][] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapNoLinear24BitRGB(tempimg);
-            return res;
+            return ToBitmapNoLinear24BitRGB(ToFloat<T>(image));
         }
 
         #endregion
@@ -246,16 +227,12 @@ namespace DoubleToImage
 
         public static Image ToImageLinear<T>(T[][] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapLinear24BitGray(tempimg);
-            return res;
+            return ToBitmapLinear24BitGray(ToFloat<T>(image));
         }
 
         public static Image ToImageNoLinear<T>(T[][] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapNoLinear24BitGray(tempimg);
-            return res;
+            return ToBitmapNoLinear24BitGray(ToFloat<T>(image));
         }
 
         #endregion
@@ -264,16 +241,12 @@ namespace DoubleToImage
 
         public static Image ToImageLinear<T>(T[,] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapLinear24BitGray(tempimg);
-            return res;
+            return ToBitmapLinear24BitGray(ToFloat<T>(image));
         }
 
         public static Image ToImageNoLinear<T>(T[,] image)
         {
-            var tempimg = ToFloat<T>(image);
-            Bitmap res = ToBitmapNoLinear24BitGray(tempimg);
-            return res;
+            return ToBitmapNoLinear24BitGray(ToFloat<T>(image));
         }
 
         #endregion
